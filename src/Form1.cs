@@ -68,7 +68,7 @@ namespace ConstructionApp
                 {
                     var csb = new NpgsqlConnectionStringBuilder
                     {
-                        Host = "203.0.113.10",
+                        Host = Environment.GetEnvironmentVariable("PGHOST") ?? "203.0.113.10",
                         Port = 5432,
                         Database = "dbwork",
                         Username = txtUser.Text,
