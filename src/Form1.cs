@@ -93,7 +93,7 @@ namespace ConstructionApp
                 }
             };
 
-            btnCancel.Click += (s, e) => Application.Exit();
+            btnCancel.Click += (s, e) => Environment.Exit(0);
 
             form.Controls.AddRange(new Control[] { lblLogin, txtUser, lblPass, txtPass, btnLogin, btnCancel });
             form.ShowDialog();
