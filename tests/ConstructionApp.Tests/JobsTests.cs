@@ -76,18 +76,23 @@ namespace ConstructionApp.Tests
         }
 
         [Fact]
-        public void Add_InsertsFilledFields()
+        public void Add_InsertsFilledFields_ConvertedByTheServer()
         {
             Form1 main = SignIn();
+            int id = AddObject(tag + "a", null);
+            Get<ComboBox>(main).SelectedItem = "works";
             Answering(() => Click(main, "Добавить"), f =>
             {
-                Assert.Equal("Добавление в objects", f.Text);
-                Assert.Equal(new[] { "name", "address" }, All(f).OfType<TextBox>().Select(t => t.Name).ToArray());
-                Field(f, "name").Text = tag + "new";
+                Assert.Equal("Добавление в works", f.Text);
+                Assert.Equal(new[] { "object_id", "description", "cost", "start_date" }, All(f).OfType<TextBox>().Select(t => t.Name).ToArray());
+                Field(f, "object_id").Text = id.ToString();
+                Field(f, "description").Text = tag;
+                Field(f, "cost").Text = "12.5";
+                Field(f, "start_date").Text = "2026-05-01";
                 Click(f, "Сохранить");
             }, Reply(DialogResult.OK));
             Assert.Equal("Сохранено!", said.Single());
-            Assert.Equal(1L, Sql("SELECT count(*) FROM app_data.objects WHERE name = $1 AND address IS NULL", tag + "new"));
+            Assert.Equal(1L, Sql("SELECT count(*) FROM app_data.works WHERE object_id = $1 AND cost = 12.5 AND start_date = '2026-05-01'", id));
         }
 
         [Fact]
