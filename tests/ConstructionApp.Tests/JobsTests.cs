@@ -166,7 +166,7 @@ namespace ConstructionApp.Tests
                 byte[] bytes = File.ReadAllBytes(Path.Combine(dir, offered));
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3).ToArray());
                 Assert.Equal($"\"id_object\",\"name\",\"address\"\r\n\"{id}\",\"{tag}a\",\"дом \"\"Б\"\"\"\r\n",
-                    File.ReadAllText(Path.Combine(dir, offered)).Replace(Environment.NewLine, "\r\n"));
+                    System.Text.Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3).Replace(Environment.NewLine, "\r\n"));
             }
             finally
             {
