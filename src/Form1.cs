@@ -84,7 +84,7 @@ namespace ConstructionApp
                         // the dialog stays open for another try.
                         conn.Open(); // проверяем подключение
                     }
-                    form.Close();
+                    form.DialogResult = DialogResult.OK;
                     InitMain();
                 }
                 catch (Exception ex)
@@ -96,7 +96,8 @@ namespace ConstructionApp
             btnCancel.Click += (s, e) => Environment.Exit(0);
 
             form.Controls.AddRange(new Control[] { lblLogin, txtUser, lblPass, txtPass, btnLogin, btnCancel });
-            form.ShowDialog();
+            // Closing the dialog without signing in ends the program, as "Выход" does.
+            if (form.ShowDialog() != DialogResult.OK) Environment.Exit(0);
         }
 
         /// <summary>
@@ -270,11 +271,13 @@ namespace ConstructionApp
 
         private void AddRecord()
         {
+            if (cbTables.SelectedItem == null) return;
+
             string table = cbTables.SelectedItem.ToString();
             dgv.ClearSelection();
             
-            Form form = CreateEditForm(table, null);
-            form.ShowDialog();
+            using (Form form = CreateEditForm(table, null))
+                form.ShowDialog();
         }
 
         private void EditRecord()
@@ -288,8 +291,8 @@ namespace ConstructionApp
 
             string table = cbTables.SelectedItem.ToString();
             DataGridViewRow row = dgv.SelectedRows[0];
-            Form form = CreateEditForm(table, row);
-            form.ShowDialog();
+            using (Form form = CreateEditForm(table, row))
+                form.ShowDialog();
         }
 
         private void DeleteRecord()
@@ -302,8 +305,8 @@ namespace ConstructionApp
             }
 
             string table = cbTables.SelectedItem.ToString();
-            // The key for deletion is the first grid column, which is the table's first column in
-            // SELECT * order.
+            // The row is deleted by its primary key. A table without one falls back to the first grid
+            // column, which is the table's first column in SELECT * order.
             string idCol = dgv.Columns[0].Name;
             object id = dgv.SelectedRows[0].Cells[0].Value;
 
@@ -313,8 +316,14 @@ namespace ConstructionApp
 
             try
             {
-                ExecuteNonQuery($"DELETE FROM {schema}.\"{table}\" WHERE \"{idCol}\" = @id",
-                    new NpgsqlParameter("id", id));
+                var parameters = new System.Collections.Generic.List<NpgsqlParameter>();
+                string where = KeyCondition(table, dgv.SelectedRows[0], parameters);
+                if (where == "")
+                {
+                    where = $"\"{idCol}\" = @id";
+                    parameters.Add(new NpgsqlParameter("id", id));
+                }
+                ExecuteNonQuery($"DELETE FROM {schema}.\"{table}\" WHERE {where}", parameters.ToArray());
                 LoadData();
                 MessageBox.Show("Удалено!", "Успех", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -428,8 +437,8 @@ namespace ConstructionApp
                 new NpgsqlParameter("table", table));
 
             string idCol = "";
-            // With a composite key, only the first row returned is used. idCol stays "" when the
-            // table has no primary key.
+            // With a composite key, only the first key column is left out of the form. idCol stays ""
+            // when the table has no primary key.
             if (pkInfo.Rows.Count > 0)
                 idCol = pkInfo.Rows[0]["column_name"].ToString();
 
@@ -554,14 +563,11 @@ namespace ConstructionApp
                         {
                             string val = f.Value.Text.Trim();
                             // Every shown field goes into SET, including empty ones. An empty box
-                            // is written as an empty string, not NULL.
+                            // is written as NULL, as it is left NULL on Add.
                             sets.Add($"\"{f.Key}\" = @p{parameters.Count}");
-                            parameters.Add(new NpgsqlParameter("p" + parameters.Count, NpgsqlDbType.Unknown) { Value = val });
+                            parameters.Add(new NpgsqlParameter("p" + parameters.Count, NpgsqlDbType.Unknown) { Value = val == "" ? (object)DBNull.Value : val });
                         }
-                        // Added after the field parameters, so the name "id" never clashes with
-                        // p0..pN.
-                        parameters.Add(new NpgsqlParameter("id", row.Cells[idCol].Value));
-                        string sql = $"UPDATE {schema}.\"{table}\" SET {string.Join(", ", sets)} WHERE \"{idCol}\" = @id";
+                        string sql = $"UPDATE {schema}.\"{table}\" SET {string.Join(", ", sets)} WHERE {KeyCondition(table, row, parameters)}";
                         ExecuteNonQuery(sql, parameters.ToArray());
                     }
                     form.Close();
@@ -591,6 +597,31 @@ namespace ConstructionApp
             form.Controls.Add(panel);
 
             return form;
+        }
+
+        /// <summary>
+        /// The WHERE condition that finds the grid row by every primary key column of the table, with
+        /// a parameter k0..kN for each. Empty when the table has no primary key.
+        /// </summary>
+        private string KeyCondition(string table, DataGridViewRow row, System.Collections.Generic.List<NpgsqlParameter> parameters)
+        {
+            DataTable pkInfo = ExecuteQuery(@"
+                SELECT kcu.column_name
+                FROM information_schema.table_constraints tc
+                JOIN information_schema.key_column_usage kcu
+                    ON tc.constraint_schema = kcu.constraint_schema AND tc.constraint_name = kcu.constraint_name
+                WHERE tc.constraint_type = 'PRIMARY KEY' AND tc.table_schema = @schema AND tc.table_name = @table",
+                new NpgsqlParameter("schema", schema),
+                new NpgsqlParameter("table", table));
+
+            var keys = new System.Collections.Generic.List<string>();
+            foreach (DataRow k in pkInfo.Rows)
+            {
+                string key = k["column_name"].ToString();
+                parameters.Add(new NpgsqlParameter("k" + keys.Count, row.Cells[key].Value));
+                keys.Add($"\"{key}\" = @k{keys.Count}");
+            }
+            return string.Join(" AND ", keys);
         }
 
         /// <summary>

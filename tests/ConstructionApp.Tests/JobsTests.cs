@@ -29,6 +29,7 @@ namespace ConstructionApp.Tests
                 form.Dispose();
             Sql("DELETE FROM app_data.works WHERE description LIKE $1", tag + "%");
             Sql("DELETE FROM app_data.objects WHERE name LIKE $1", tag + "%");
+            Sql($"DROP TABLE IF EXISTS app_data.{tag}");
         }
 
         [Fact]
@@ -108,8 +109,10 @@ namespace ConstructionApp.Tests
         [Fact]
         public void Edit_UpdatesTheChosenRowByItsKey()
         {
+            AddPairTable();
             Form1 main = SignIn();
             int id = AddObject(tag + "a", "old");
+            int work = (int)Sql("INSERT INTO app_data.works (object_id, description) VALUES ($1, $2) RETURNING id_work", id, tag);
             Click(main, "Обновить");
             Choose(main, id);
             Answering(() => Click(main, "Редакт."), f =>
@@ -119,13 +122,29 @@ namespace ConstructionApp.Tests
                 Field(f, "address").Text = "new";
                 Click(f, "Сохранить");
             }, Reply(DialogResult.OK));
-            Assert.Equal("Сохранено!", said.Single());
+            // The empty boxes of NULL number and date columns stay NULL.
+            Get<ComboBox>(main).SelectedItem = "works";
+            Choose(main, work);
+            Answering(() => Click(main, "Редакт."), f => Click(f, "Сохранить"), Reply(DialogResult.OK));
+            // With a composite key only the chosen row changes.
+            Get<ComboBox>(main).SelectedItem = tag;
+            Choose(main, 2, 1);
+            Answering(() => Click(main, "Редакт."), f =>
+            {
+                Field(f, "note").Text = "new";
+                Click(f, "Сохранить");
+            }, Reply(DialogResult.OK));
+
+            Assert.Equal(new[] { "Сохранено!", "Сохранено!", "Сохранено!" }, said.ToArray());
             Assert.Equal("new", Sql("SELECT address FROM app_data.objects WHERE id_object = $1", id));
+            Assert.Equal(1L, Sql("SELECT count(*) FROM app_data.works WHERE id_work = $1 AND cost IS NULL AND start_date IS NULL", work));
+            Assert.Equal("a,new", Sql($"SELECT string_agg(note, ',' ORDER BY line) FROM app_data.{tag}"));
         }
 
         [Fact]
         public void Delete_RemovesTheChosenRow_ButNotOneThatIsReferenced()
         {
+            AddPairTable();
             Form1 main = SignIn();
             int free = AddObject(tag + "a", null);
             int used = AddObject(tag + "b", null);
@@ -136,10 +155,15 @@ namespace ConstructionApp.Tests
             Answering(() => Click(main, "Удалить"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
             Choose(main, used);
             Answering(() => Click(main, "Удалить"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
+            // With a composite key only the chosen row goes.
+            Get<ComboBox>(main).SelectedItem = tag;
+            Choose(main, 2, 1);
+            Answering(() => Click(main, "Удалить"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
 
             Assert.Equal(new[] { $"Удалить запись ID={free}?", "Удалено!", $"Удалить запись ID={used}?",
-                "Ошибка: Нельзя удалить! Есть связанные записи в других таблицах." }, said.ToArray());
+                "Ошибка: Нельзя удалить! Есть связанные записи в других таблицах.", "Удалить запись ID=1?", "Удалено!" }, said.ToArray());
             Assert.Equal(1L, Sql("SELECT count(*) FROM app_data.objects WHERE id_object IN ($1, $2)", free, used));
+            Assert.Equal("a", Sql($"SELECT string_agg(note, ',') FROM app_data.{tag}"));
         }
 
         [Fact]
@@ -240,12 +264,16 @@ namespace ConstructionApp.Tests
 
         private static void Click(Control parent, string text) => All(parent).OfType<Button>().First(b => b.Text == text).PerformClick();
 
-        private static void Choose(Form1 main, int id)
+        private static void Choose(Form1 main, int value, int column = 0)
         {
             DataGridView grid = Get<DataGridView>(main);
             grid.ClearSelection();
-            grid.Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells[0].Value == id).Selected = true;
+            grid.Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells[column].Value == value).Selected = true;
         }
+
+        // A table of the tag's name whose primary key is two columns: rows (1, 1, 'a') and (1, 2, 'b').
+        private void AddPairTable() =>
+            Sql($"CREATE TABLE app_data.{tag} (part int, line int, note text, PRIMARY KEY (part, line)); INSERT INTO app_data.{tag} VALUES (1, 1, 'a'), (1, 2, 'b')");
 
         private int AddObject(string name, string address) =>
             (int)Sql("INSERT INTO app_data.objects (name, address) VALUES ($1, $2) RETURNING id_object", name, address);
