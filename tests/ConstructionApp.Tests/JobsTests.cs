@@ -10,7 +10,7 @@ using Xunit;
 namespace ConstructionApp.Tests
 {
     /// <summary>
-    /// The jobs of shared/jobs.md through the real Form1, signed in as builder to the local dbwork
+    /// The jobs the README lists, through the real Form1, signed in as builder to the local dbwork
     /// (db/start.sh), with the modal dialogs answered as a user would.
     /// </summary>
     public class JobsTests : IDisposable
